@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 public static class AuthClient
 {
     // Cookie セッションではなく Bearer トークンを受け取るため、/melneria-login/api/login を使う
-    public class Result { public string AccessToken; public string Error; }
+    public class Result { public string AccessToken; public string Error; public string Aid; }
 
     /// <summary>
     /// Keeps only scheme, host and port, so any path in the configured URL is dropped. A malformed
@@ -75,7 +75,7 @@ public static class AuthClient
                 string token = resp?["access_token"]?.ToString();
                 // A 2xx response without a non-empty access_token still counts as a failure.
                 if(string.IsNullOrEmpty(token)) return new Result{ Error = "トークンを取得できませんでした" };
-                return new Result{ AccessToken = token };
+                return new Result{ AccessToken = token, Aid = resp?["aid"]?.ToString() };
             } catch {
                 return new Result{ Error = "ログイン応答の解析に失敗しました" };
             }

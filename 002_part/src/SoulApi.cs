@@ -51,7 +51,7 @@ public static class SoulApi
         string text = req.downloadHandler.text ?? "";
         try
         {
-            JObject j = string.IsNullOrEmpty(text) ? new JObject() : JObject.Parse(text);
+            JObject j = string.IsNullOrEmpty(text) ? new JObject() : Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(text, new Newtonsoft.Json.JsonSerializerSettings { DateParseHandling = Newtonsoft.Json.DateParseHandling.None });
             // An "error" sent by the server is kept. Otherwise a failed request gets one such as
             // "HTTP 404".
             if (req.result != UnityWebRequest.Result.Success && j["error"] == null)
