@@ -221,7 +221,7 @@ public class MitamaGlbAnimator : MonoBehaviour
                 case "sit":
                     // While sitting, moving faster than 1 m/s cuts the emote to 0.3 s from now, so
                     // it fades out smoothly.
-                    if (_speed > 1f) _emoteDuration = te + 0.3f;  // 歩き出したら終了
+                    if (_speed > 1f && _emoteDuration > te + 0.3f) _emoteDuration = te + 0.3f;  // 歩き出したら終了
                     rHL = Vector3.Lerp(rHL, new Vector3(85f, 0f, 0f), emoteW);
                     rHR = Vector3.Lerp(rHR, new Vector3(85f, 0f, 0f), emoteW);
                     rKL = Vector3.Lerp(rKL, new Vector3(-80f, 0f, 0f), emoteW);

@@ -57,6 +57,7 @@ public class SpaceClient : MonoBehaviour, ISpaceHost
     readonly List<string> _feed = new List<string>();
     readonly Dictionary<string, (string text, float until)> _bubbles = new Dictionary<string, (string, float)>();
     string _chat = "";
+    JToken _look;
 
     // ──────────────────────────────────────────────────────────
     // ISpaceHost
@@ -200,7 +201,8 @@ public class SpaceClient : MonoBehaviour, ISpaceHost
         if (_player == null)
         {
             _player = new GameObject("Player");
-            SetLook(_player, w["me"]?["look"]);
+            _look = w["me"]?["look"];
+            SetLook(_player, _look);
         }
         // 門をくぐって来たときは、戻りの門の少し手前に立つ
         var back = _prevWorld != null ? PortalTo(_prevWorld) : null;
@@ -224,10 +226,10 @@ public class SpaceClient : MonoBehaviour, ISpaceHost
             Pants = Hex(look?["pants"], "2E3440"),
         };
         var model = HumanoidBuilder.Build(cfg);
-        AccessoryBuilder.Apply(model.transform, look);
         model.transform.SetParent(holder.transform, false);
-        // 人型は -z を向いて組まれるので、持ち主の前（+z）へ向け直す
+        // 人型は -z を向いて組まれるので、持ち主の前（+z）へ向け直す。小物は +z を顔の側として持ち主に付ける
         model.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
+        AccessoryBuilder.Apply(holder.transform, look);
         var anim = holder.AddComponent<MitamaGlbAnimator>();
         anim.Setup(model);
         if (holder == _player) { _model = model; _animator = anim; }
@@ -394,9 +396,9 @@ public class SpaceClient : MonoBehaviour, ISpaceHost
         }
         _guide.Draw(Auth);
 
-        float y = Screen.height - 120f;
-        for (int i = Mathf.Max(0, _feed.Count - 6); i < _feed.Count; i++, y += 0f)
-            GUI.Label(new Rect(10f, y - (_feed.Count - i) * 20f, 600f, 20f), _feed[i]);
+        // フィードは最新の 6 行をチャット欄の上に積む
+        for (int i = Mathf.Max(0, _feed.Count - 6); i < _feed.Count; i++)
+            GUI.Label(new Rect(10f, Screen.height - 60f - (_feed.Count - i) * 20f, 600f, 20f), _feed[i]);
         GUI.SetNextControlName(ChatControl);
         _chat = GUI.TextField(new Rect(10f, Screen.height - 40f, 420f, 24f), _chat, 200);
 
@@ -542,7 +544,7 @@ public class SpaceClient : MonoBehaviour, ISpaceHost
         _guide.Mark("chara.apply");
         if (_player == null) return;
         DropModel();
-        SetLook(_player, null);
+        SetLook(_player, _look);
         Log("* アバターを組み立てた人型にしました");
     }
 

@@ -185,7 +185,7 @@ public class VrmHumanoidAnimator : MonoBehaviour
                     bob += 1.4f * jt * (1f - jt);
                     break;
                 case "sit": // 座り込む（歩き出したら終了）
-                    if (_speed > 1.0f)
+                    if (_speed > 1.0f && _emoteDuration > et + 0.3f)
                     {
                         _emoteDuration = et + 0.3f; // 残り0.3s で w=0 まで下がり歩行へ復帰
                     }
