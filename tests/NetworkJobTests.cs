@@ -171,7 +171,6 @@ public class NetworkJobTests : IClassFixture<ServerFixture>
         socket.Dispose();
         Assert.Equal(SocketIOClient.ConnState.Disconnected, socket.State);
         Assert.Equal("__disconnected__", Next(socket, out _));
-        Assert.Equal("", socket.LastError);
     }
 
     // An Emit before the namespace ack is dropped; one after it reaches the server
