@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -96,7 +95,6 @@ public class NetworkJobTests : IClassFixture<ServerFixture>
     public void PresetsListEntriesWithFiles()
     {
         Engine.Reset();
-        ResetPresets();
         Engine.Wait(AvatarPresets.Load(_url + "/"));
         Assert.True(AvatarPresets.Loaded);
         Assert.Equal(new[] { "vrm_sakura", "bird_kotori", "doll_mitama" }, AvatarPresets.Items.Select(p => p.Id));
@@ -113,13 +111,11 @@ public class NetworkJobTests : IClassFixture<ServerFixture>
     public void FailedPresetLoadStaysEmpty()
     {
         Engine.Reset();
-        ResetPresets();
         var failed = AvatarPresets.Load(DeadUrl());
         Engine.Wait(failed);
         Assert.Same(failed, AvatarPresets.Load(_url));
         Assert.False(AvatarPresets.Loaded);
         Assert.Empty(AvatarPresets.Items);
-        ResetPresets();
     }
 
     // EnsureAvatar registers the stored aid so its GLB can be fetched; EnsureBootstrap posts with a token and skips without one
@@ -309,14 +305,6 @@ public class NetworkJobTests : IClassFixture<ServerFixture>
         });
         SceneManager.LoadScene("EnvironmentMuseum", LoadSceneMode.Additive);
         return made;
-    }
-
-    static void ResetPresets()
-    {
-        var t = typeof(AvatarPresets);
-        t.GetField("_loadTask", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-        t.GetProperty("Items").SetValue(null, new List<AvatarPresets.Preset>());
-        t.GetProperty("Loaded").SetValue(null, false);
     }
 
     static int FreePort()

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -18,6 +20,11 @@ static class Engine
     {
         PlayerLoop.Reset();
         PlayerPrefs.FilePath = Path.Combine(Path.GetTempPath(), "prefs-" + Guid.NewGuid().ToString("N") + ".json");
+        // AvatarPresets は最初の読み込みを持ち続けるので、テストごとに空へ戻す
+        var presets = typeof(AvatarPresets);
+        presets.GetField("_loadTask", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        presets.GetProperty("Items").SetValue(null, new List<AvatarPresets.Preset>());
+        presets.GetProperty("Loaded").SetValue(null, false);
     }
 
     /// <summary>フレームを回しながらタスクの終わりを待つ。</summary>

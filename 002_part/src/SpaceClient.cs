@@ -182,7 +182,8 @@ public class SpaceClient : MonoBehaviour, ISpaceHost
         _agents.Clear();
         _prevWorld = _world;
         _world = w["id"]?.ToString() ?? worldId;
-        _panel = null;
+        // 軌跡は門をまたいで続くので、そのパネルだけは開いたままにする
+        if (_panel != "trail") _panel = null;
 
         _root = WorldBuilder.Build(w["theme"]?.ToString(), w["portals"] as JArray, jpFont, out _portals);
         WorldBuilder.ApplyMood(_root, w["sky"]?.ToString(), w["hour"]?.ToString());
