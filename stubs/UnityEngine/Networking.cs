@@ -27,7 +27,6 @@ namespace UnityEngine.Networking
         private static readonly HttpClient _client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
 
         private readonly List<KeyValuePair<string, string>> _requestHeaders = new List<KeyValuePair<string, string>>();
-        private readonly Dictionary<string, string> _responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
         private UnityWebRequestAsyncOperation _operation;
         private volatile bool _done;
@@ -64,11 +63,6 @@ namespace UnityEngine.Networking
             _requestHeaders.Add(new KeyValuePair<string, string>(name, value));
         }
 
-        public string GetResponseHeader(string name)
-        {
-            return name != null && _responseHeaders.TryGetValue(name, out var v) ? v : null;
-        }
-
         /// <summary>Starts the request on the thread pool; the operation is done once the result is set.</summary>
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -87,8 +81,6 @@ namespace UnityEngine.Networking
                 using (HttpResponseMessage resp = await _client.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead, _cts.Token))
                 {
                     byte[] body = await resp.Content.ReadAsByteArrayAsync(_cts.Token);
-                    foreach (var h in resp.Headers) _responseHeaders[h.Key] = string.Join(", ", h.Value);
-                    foreach (var h in resp.Content.Headers) _responseHeaders[h.Key] = string.Join(", ", h.Value);
                     responseCode = (long)resp.StatusCode;
                     if (downloadHandler != null) downloadHandler.Receive(body);
                     if (responseCode >= 400)
@@ -120,7 +112,6 @@ namespace UnityEngine.Networking
         private void Fail(string message)
         {
             responseCode = 0;
-            _responseHeaders.Clear();
             error = message;
             result = Result.ConnectionError;
         }
@@ -230,14 +221,6 @@ namespace UnityEngine.Networking
         private Texture2D _texture;
         private bool _decoded;
 
-        public DownloadHandlerTexture()
-        {
-        }
-
-        public DownloadHandlerTexture(bool readable)
-        {
-        }
-
         /// <summary>A texture of the image's size (pixels are not kept); null when the bytes are not PNG or JPEG.</summary>
         public Texture2D texture
         {
@@ -307,14 +290,9 @@ namespace UnityEngine.Networking
 
     public static class UnityWebRequestTexture
     {
-        public static UnityWebRequest GetTexture(string uri)
-        {
-            return GetTexture(uri, false);
-        }
-
         public static UnityWebRequest GetTexture(string uri, bool nonReadable)
         {
-            return new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET) { downloadHandler = new DownloadHandlerTexture(!nonReadable) };
+            return new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET) { downloadHandler = new DownloadHandlerTexture() };
         }
     }
 }
