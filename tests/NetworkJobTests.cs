@@ -189,6 +189,33 @@ public class NetworkJobTests : IClassFixture<ServerFixture>
         }
     }
 
+    // Frames that split a character arrive as one whole message; a namespace disconnect ends the run once and Connect opens a new one
+    [Fact]
+    public void SocketJoinsSplitFramesAndReconnectsAfterNamespaceDisconnect()
+    {
+        Engine.Reset();
+        using (var http = Listen(out var url))
+        {
+            var socket = new SocketIOClient();
+            socket.Connect(url);
+            var ws = Engine.Wait(Accept(http));
+            Engine.Wait(Say(ws, "40"));
+            Assert.Equal("__connected__", Next(socket, out _));
+            var bytes = Encoding.UTF8.GetBytes("42[\"chat\",{\"text\":\"こんばんは\"}]");
+            Engine.Wait(ws.SendAsync(new ArraySegment<byte>(bytes, 0, 20), WebSocketMessageType.Text, false, CancellationToken.None));
+            Engine.Wait(ws.SendAsync(new ArraySegment<byte>(bytes, 20, bytes.Length - 20), WebSocketMessageType.Text, true, CancellationToken.None));
+            Assert.Equal("chat", Next(socket, out var chat));
+            Assert.Equal("こんばんは", (string)chat["text"]);
+            Engine.Wait(Say(ws, "41"));
+            Assert.Equal("__disconnected__", Next(socket, out _));
+            socket.Connect(url);
+            Engine.Wait(Say(Engine.Wait(Accept(http)), "40"));
+            Assert.Equal("__connected__", Next(socket, out _));
+            Assert.Equal(SocketIOClient.ConnState.Connected, socket.State);
+            socket.Dispose();
+        }
+    }
+
     // A failed connection queues its end with the error; a retry works and a second Connect while one is under way is ignored
     [Fact]
     public void SocketFailureEndsDisconnectedAndAllowsRetry()

@@ -49,10 +49,12 @@ public class SocketIOClient : IDisposable
     public void Connect(string httpUrl)
     {
         // Repeat calls are ignored until the state returns to Disconnected, which happens only in
-        // RunAsync's finally, on a "41" packet, or in Dispose.
+        // RunAsync's finally (a "41" packet ends the receive loop) or in Dispose.
         if (_state != ConnState.Disconnected) return;
         _state = ConnState.Connecting;
         LastError = "";
+        // 前回の接続のソケットを解放する
+        _ws?.Dispose();
         _cts = new CancellationTokenSource();
         string wsUrl = httpUrl.Trim().TrimEnd('/')
             .Replace("https://", "wss://").Replace("http://", "ws://")
@@ -69,13 +71,13 @@ public class SocketIOClient : IDisposable
         {
             _ws = new ClientWebSocket();
             await _ws.ConnectAsync(new Uri(wsUrl), ct);
-            // One read holds at most 64 KiB. Longer messages arrive in several reads and are
-            // joined in sb until EndOfMessage.
+            // One read holds at most 64 KiB. Longer messages arrive in several reads; their bytes
+            // are joined in msg until EndOfMessage and decoded once, so no character is split.
             byte[] buffer = new byte[64 * 1024];
-            var sb = new StringBuilder();
+            var msg = new System.IO.MemoryStream();
             while (!ct.IsCancellationRequested && _ws.State == WebSocketState.Open)
             {
-                sb.Length = 0;
+                msg.SetLength(0);
                 WebSocketReceiveResult res;
                 do
                 {
@@ -84,15 +86,15 @@ public class SocketIOClient : IDisposable
                     // catch/finally path as a network failure.
                     if (res.MessageType == WebSocketMessageType.Close)
                         throw new Exception("サーバーが接続を閉じました");
-                    sb.Append(Encoding.UTF8.GetString(buffer, 0, res.Count));
+                    msg.Write(buffer, 0, res.Count);
                 } while (!res.EndOfMessage);
-                HandleMessage(sb.ToString());
+                HandleMessage(Encoding.UTF8.GetString(msg.GetBuffer(), 0, (int)msg.Length));
             }
         }
         catch (Exception e)
         {
-            // Nothing is recorded after cancellation (Dispose), and an earlier error, such as one
-            // from a "44" packet, is not overwritten.
+            // Nothing is recorded after cancellation (Dispose or a "41" packet), and an earlier
+            // error, such as one from a "44" packet, is not overwritten.
             if (!ct.IsCancellationRequested && string.IsNullOrEmpty(LastError))
                 LastError = e.Message;
         }
@@ -142,7 +144,7 @@ public class SocketIOClient : IDisposable
             }
             catch (Exception e) { LastError = "受信データの解析に失敗: " + e.Message; }
         }
-        else if (kind == '1') { _state = ConnState.Disconnected; }  // 名前空間切断
+        else if (kind == '1') { _cts.Cancel(); }  // 名前空間切断: 受信ループを終える
         else if (kind == '4')                                       // 接続エラー
         {
             LastError = "接続エラー: " + msg.Substring(2);
