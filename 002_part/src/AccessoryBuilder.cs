@@ -11,9 +11,9 @@ public static class AccessoryBuilder
     {
         if (root == null) return;
         Transform old = root.Find("Accessories");
-        // Object.Destroy runs only at the end of the frame, so the old host and the new one both
-        // exist until then. root.Find may return the old one if called again in the same frame.
-        if (old != null) Object.Destroy(old.gameObject);
+        // Object.Destroy runs only at the end of the frame, so the old host is first taken off the
+        // root; root.Find then never returns it if called again in the same frame.
+        if (old != null) { old.SetParent(null, false); Object.Destroy(old.gameObject); }
         GameObject host = new GameObject("Accessories");
         host.transform.SetParent(root, false);
         // A null config still leaves an empty "Accessories" host, so any earlier accessories are

@@ -19,7 +19,7 @@ public class GalleryLoader : MonoBehaviour
     public string stageSceneName = "EnvironmentMuseum";
     public string galleryPath = "/melneria-space/gallery/";
 
-    private readonly List<Texture2D> _owned = new List<Texture2D>();
+    private readonly List<Object> _owned = new List<Object>();
 
     /// <summary>題の TextMesh に使う日本語フォント。</summary>
     public Font jpFont;
@@ -149,8 +149,8 @@ public class GalleryLoader : MonoBehaviour
                 var tex = DownloadHandlerTexture.GetContent(req);
                 if (tex == null) continue;
                 tex.wrapMode = TextureWrapMode.Clamp;
-                // Textures are kept here so OnDestroy can free them, since nothing else holds a
-                // reference to release them.
+                // Textures, like the materials and meshes made in Apply, are kept here so OnDestroy
+                // can free them, since nothing else holds a reference to release them.
                 _owned.Add(tex);
                 Apply(target, tex, it["title"]?.ToString(), it["note"]?.ToString());
                 n += 1;
@@ -168,12 +168,14 @@ public class GalleryLoader : MonoBehaviour
 
         var mat = NewUnlit();
         mat.mainTexture = tex;
+        _owned.Add(mat);
 
         var mf = frame.GetComponent<MeshFilter>();
         if (mf != null && mf.sharedMesh != null)
         {
             // 額縁の縦横比に合わせて画像を収める UV を張り直す。
             var mesh = Instantiate(mf.sharedMesh);
+            _owned.Add(mesh);
             var b = mesh.bounds;
             var verts = mesh.vertices;
             var uvs = new Vector2[verts.Length];

@@ -73,6 +73,8 @@ public class NightTrail
         if (string.IsNullOrEmpty(_host.AuthToken) || Running) return;
 
         var r = await SoulApi.Get(_host.ServerUrl, "/api/night/trail/pending", _host.AuthToken);
+        // A walk may have begun while the request was out.
+        if (Running) return;
         if (r["error"] != null) { _pendingId = null; return; }
 
         var report = r["report"];
@@ -113,8 +115,9 @@ public class NightTrail
             return null;
         }
         // A response without a trail object returns null and leaves the previously loaded trail
-        // untouched.
-        if (r["trail"] is not JObject trail) return null;
+        // untouched, as does a late reply to RefreshPending once a walk has begun; only Begin's
+        // own fetch (while _busy) replaces a running trail.
+        if (r["trail"] is not JObject trail || (Running && !_busy)) return null;
         _trail = trail;
         _reportId = trail["report_id"]?.ToString();
         _stops = trail["stops"] as JArray ?? new JArray();

@@ -246,7 +246,8 @@ public class ResidentTalk
             _host.AuthToken, new JObject { ["target_sub"] = r.Sub }, 15);
         if (resp != null && resp["error"] == null)
         {
-            _requested = true;
+            // 相手が替わっていれば、新しい相手の申請済みにはしない
+            if (ReferenceEquals(_current, r)) _requested = true;
             _host.Log($"* {r.Nickname} にフレンド申請を送りました");
         }
         else
@@ -271,13 +272,14 @@ public class ResidentTalk
             if (resp != null && (resp["ok"]?.ToObject<bool>() ?? false))
             {
                 string reply = resp["reply"]?.ToString() ?? "";
-                _log.Add($"{r.Nickname}: {reply}");
+                // 待つ間に別の相手を開いていれば、その会話には載せない
+                if (ReferenceEquals(_current, r)) _log.Add($"{r.Nickname}: {reply}");
                 _host.Log($"★{r.Nickname}(AI): {reply.Replace("\n", " ")}");
             }
             else
             {
                 string err = resp?["error"]?.ToString() ?? "failed";
-                _log.Add($"（{ErrorText(err)}）");
+                if (ReferenceEquals(_current, r)) _log.Add($"（{ErrorText(err)}）");
                 // 受け付け状態が変わっていたら、パネルの表示も合わせる
                 if (err == "not_friends") { r.CanConsult = false; r.Reason = "friends_only"; }
                 if (err == "not_consented") { r.CanConsult = false; r.Consented = false; }

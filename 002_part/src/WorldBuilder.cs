@@ -563,6 +563,8 @@ public static class WorldBuilder
         m.SetFloat("_Exposure", exposure);
         m.SetFloat("_AtmosphereThickness", atmosphere);
         RenderSettings.skybox = m;
+        // 前回の空のマテリアルは誰も持たないので、ここで破棄する
+        if (_lastSky != null) UnityEngine.Object.Destroy(_lastSky);
         _lastSky = m;
     }
     // 空が出ている時はスカイボックスから取る（真っ黒にしない）
@@ -813,8 +815,12 @@ public static class WorldBuilder
         // compares equal to null, so it is loaded again.
         if (_glbTemplates.TryGetValue(url, out var cached) && cached != null) return cached;
         // Requests for a URL that is already loading wait on the same task instead of starting a
-        // second download.
-        if (_glbLoading.TryGetValue(url, out var inFlight)) return await inFlight;
+        // second download. Its failure was logged by the first caller, so here it gives null.
+        if (_glbLoading.TryGetValue(url, out var inFlight))
+        {
+            try { return await inFlight; }
+            catch (Exception) { return null; }
+        }
         var task = MitamaAvatarManager.LoadGlbUrl(url, null);
         _glbLoading[url] = task;
         GameObject root = null;
