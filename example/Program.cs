@@ -10,7 +10,7 @@ using UnityEngine.SceneManagement;
 /// ホスト役: エンジンのプレイヤーを演じる。舞台シーンを登録し、60 fps の実時間で
 /// プレイヤーループを回し、メインカメラと SpaceClient を置いて、標準入力の
 /// コマンド（wait / hold / press / click / type / mouse / scroll / screen / quit）を流し込む。
-/// `author` ではパート 001 のエディタ役として配置を書き出す。
+/// `author` では MelneRia.WorldAuthoring のエディタ役として配置を書き出す。
 /// </summary>
 public static class Program
 {
