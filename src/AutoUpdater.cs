@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Velopack;
-using Velopack.Locators;
 
 /// <summary>
 /// 自動更新。起動時に配布元を見に行き、新版があればバックグラウンドで
@@ -34,11 +33,11 @@ public static class AutoUpdater
     static async Task CheckAsync()
     {
         try {
-            var mgr = new UpdateManager(FeedUrl, null, default(Velopack.Locators.IVelopackLocator));
+            var mgr = new UpdateManager(FeedUrl);
             if(!mgr.IsInstalled) return; // Unity エディタ実行時は対象外
             UpdateInfo info = await mgr.CheckForUpdatesAsync();
             if(info == null) return; // 更新なし
-            await mgr.DownloadUpdatesAsync(info, null, default(System.Threading.CancellationToken));
+            await mgr.DownloadUpdatesAsync(info);
             UnityEngine.Debug.Log("[AutoUpdater] 新バージョンをDL済み。次回起動時に自動適用されます。");
         } catch (System.Exception ex) {
             UnityEngine.Debug.LogWarning("[AutoUpdater] 更新確認に失敗: " + ex.Message);

@@ -159,7 +159,7 @@ public static class MitamaAvatarManager
         try
         {
             using (var d = new GlbLowLevelParser(url, bytes).Parse())
-            using (var ctx = new ImporterContext(d, null, null, null, null))
+            using (var ctx = new ImporterContext(d))
             {
                 // ImmediateCaller runs the import steps without spreading them across frames.
                 // Every exception, including a bad GLB header, ends in the catch below as null.
@@ -207,18 +207,7 @@ public static class MitamaAvatarManager
         {
             // Any exception thrown during the load comes back as null, so callers only need a null
             // check.
-            var instance = await Vrm10.LoadBytesAsync(
-                bytes,
-                true,
-                ControlRigGenerationOption.Generate,
-                true,
-                null,
-                null,
-                null,
-                null,
-                default,
-                null,
-                null);
+            var instance = await Vrm10.LoadBytesAsync(bytes, true, ControlRigGenerationOption.Generate, true);
             return instance != null ? instance.gameObject : null;
         }
         catch (Exception e)

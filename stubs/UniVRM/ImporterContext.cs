@@ -39,15 +39,14 @@ namespace UniGLTF
         }
     }
 
-    /// <summary>Builds the scene objects of a parsed GLB. The four extra arguments are accepted and ignored.</summary>
+    /// <summary>Builds the scene objects of a parsed GLB.</summary>
     public class ImporterContext : IDisposable
     {
         private readonly GltfData _data;
         private readonly Dictionary<int, UnityEngine.Mesh> _meshes = new Dictionary<int, UnityEngine.Mesh>();
         private readonly Dictionary<int, Material> _materials = new Dictionary<int, Material>();
 
-        public ImporterContext(GltfData data, object textureDeserializer = null, object materialGenerator = null,
-            object externalObjects = null, object settings = null)
+        public ImporterContext(GltfData data)
         {
             _data = data ?? throw new ArgumentNullException(nameof(data));
         }

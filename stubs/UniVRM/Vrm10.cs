@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using System.Threading;
 using System.Threading.Tasks;
 using UniGLTF;
 using UnityEngine;
@@ -19,23 +18,18 @@ namespace UniVRM10
     {
         /// <summary>
         /// Loads a VRM 1.0 GLB (or 0.x when canLoadVrm0X). A GLB with neither extension throws.
-        /// The reference arguments after showMeshes and after ct are accepted and ignored, except awaitCaller.
         /// </summary>
         public static async Task<Vrm10Instance> LoadBytesAsync(byte[] bytes, bool canLoadVrm0X = false,
             ControlRigGenerationOption controlRigGenerationOption = ControlRigGenerationOption.Generate,
-            bool showMeshes = true, IAwaitCaller awaitCaller = null, object textureDeserializer = null,
-            object materialGenerator = null, object metaCallback = null, CancellationToken ct = default,
-            object importerSettings = null, object reserved = null)
+            bool showMeshes = true)
         {
-            ct.ThrowIfCancellationRequested();
             using (var data = new GlbLowLevelParser("vrm", bytes).Parse())
             {
                 // The bone map is read before any object is built so a non-VRM leaves nothing behind.
                 var boneNodes = ReadHumanBones(data, canLoadVrm0X);
                 using (var ctx = new ImporterContext(data))
                 {
-                    var gltf = await ctx.LoadAsync(awaitCaller ?? new ImmediateCaller());
-                    ct.ThrowIfCancellationRequested();
+                    var gltf = await ctx.LoadAsync(new ImmediateCaller());
                     var bones = new Dictionary<HumanBodyBones, Vrm10ControlBone>();
                     foreach (var kv in boneNodes)
                     {
