@@ -159,10 +159,10 @@ public class MitamaGlbAnimator : MonoBehaviour
         var rHL = new Vector3(LegSwingDeg * s * walk, 0f, 0f);
         var rHR = new Vector3(-LegSwingDeg * s * walk, 0f, 0f);
         // 膝：遊脚側のみ屈曲させる
-        var rKL = new Vector3(-UnityEngine.Mathf.Max(0f, Mathf.Sin(_phase + 2.2f)) * KneeBendDeg * walk, 0f, 0f);
+        var rKL = new Vector3(-Mathf.Max(0f, Mathf.Sin(_phase + 2.2f)) * KneeBendDeg * walk, 0f, 0f);
         // The knee curve is shifted by 2.2 rad and clipped at zero, so each knee bends only during
         // half of its leg's cycle.
-        var rKR = new Vector3(-UnityEngine.Mathf.Max(0f, Mathf.Sin(_phase + Mathf.PI + 2.2f)) * KneeBendDeg * walk, 0f, 0f);
+        var rKR = new Vector3(-Mathf.Max(0f, Mathf.Sin(_phase + Mathf.PI + 2.2f)) * KneeBendDeg * walk, 0f, 0f);
         // 上腕：脚と逆位相
         var rSL = new Vector3(ArmSwingDeg * Mathf.Sin(_phase + Mathf.PI) * walk, 0f, 0f);
         var rSR = new Vector3(ArmSwingDeg * s * walk, 0f, 0f);
