@@ -255,8 +255,8 @@ public class OnboardingGuide
         // first through Current, but only while the card is open.
         if (i < 0) { i = 0; m_StepId = visible[0].Id; }
 
-        var m_Step = visible[i];
-        bool done = IsComplete(m_Step, auth);
+        var step = visible[i];
+        bool done = IsComplete(step, auth);
 
         GUI.Box(m_Rect, $"はじめかた　（{i + 1} / {visible.Count}）");
         // The inner area leaves 26 pixels for the box title and 38 at the bottom for the button
@@ -264,11 +264,11 @@ public class OnboardingGuide
         GUILayout.BeginArea(new Rect(m_Rect.x + 12f, m_Rect.y + 26f, m_Rect.width - 24f, m_Rect.height - 64f));
         m_Scroll = GUILayout.BeginScrollView(m_Scroll);
 
-        GUILayout.Label($"── {m_Step.Title} ──", m_Wrap);
-        GUILayout.Label(ItemLines(m_Step, auth), m_Wrap);
-        GUILayout.Label(m_Step.Body, m_Wrap);
-        if (!string.IsNullOrEmpty(m_Step.Tip))
-            GUILayout.Label("ヒント: " + m_Step.Tip, m_Wrap);
+        GUILayout.Label($"── {step.Title} ──", m_Wrap);
+        GUILayout.Label(ItemLines(step, auth), m_Wrap);
+        GUILayout.Label(step.Body, m_Wrap);
+        if (!string.IsNullOrEmpty(step.Tip))
+            GUILayout.Label("ヒント: " + step.Tip, m_Wrap);
         if (done && m_AutoArmed)
             GUILayout.Label("できました。まもなく次へ進みます。", m_Wrap);
 
