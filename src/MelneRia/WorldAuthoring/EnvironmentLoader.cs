@@ -6,7 +6,7 @@ namespace MelneRia.WorldAuthoring
     /// <summary>
     /// 環境シーン(例: "Environment")を加算ロードする。
     /// ワークスペースと同じ世界構造(川の井桁など)を編集できるようにするためのもの。
-    /// エクスポートでは abstractOnly=true で省かれるため、環境ジオメトリは逆抽出の対象にならない(FR-14.1.2)。
+    /// エクスポートでは abstractOnly=true で省かれるため、環境ジオメトリは逆抽出の対象にならない。
     /// 環境ビルドは Window > MelneRia > Build Environment AssetBundle で行う。
     /// </summary>
     public class EnvironmentLoader : MonoBehaviour
