@@ -75,15 +75,15 @@ public class GalleryLoader : MonoBehaviour
         if (frames.Count == 0) yield break;
 
         // 額縁の重心を部屋の中心とみなす。
-        var sum = Vector3.zero; var has = 0;
+        var sum = Vector3.zero; var counted = 0;
         foreach (var kv in frames)
         {
             var r = kv.Value.GetComponent<Renderer>();
-            if (r != null) { sum += r.bounds.center; has += 1; }
+            if (r != null) { sum += r.bounds.center; counted += 1; }
         }
         // Only frames with a Renderer count toward the center. If none has one, the world origin
         // is used and the facing test below measures against that.
-        _roomCenter = has > 0 ? sum / has : Vector3.zero;
+        _roomCenter = counted > 0 ? sum / counted : Vector3.zero;
 
         var url = WorldBuilder.ServerOrigin;
         if (string.IsNullOrEmpty(url))
